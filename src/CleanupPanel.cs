@@ -1134,7 +1134,7 @@ namespace DiskSpaceViewer
                 foreach (var node in candidates)
                 {
                     var item = KnownItems.Match(node.FullPath, p);
-                    if (item == null || item.Level != KnownLevel.System || item.Tool == KnownTool.None) continue;
+                    if (item == null || item.Level != KnownLevel.None || item.Tool == KnownTool.None) continue;
                     // Only a node whose own name is the pattern's last segment counts.
                     if (!string.Equals(item.Pattern.Split('\\').Last(), node.Name, StringComparison.OrdinalIgnoreCase)) continue;
 
@@ -1160,7 +1160,7 @@ namespace DiskSpaceViewer
                 foreach (var file in files)
                 {
                     var item = KnownItems.Match(file.Path, p);
-                    if (item == null || item.Level != KnownLevel.System || item.Tool == KnownTool.None) continue;
+                    if (item == null || item.Level != KnownLevel.None || item.Tool == KnownTool.None) continue;
                     if (!string.Equals(item.Pattern.Split('\\').Last(), Path.GetFileName(file.Path), StringComparison.OrdinalIgnoreCase)) continue;
                     var group = groupFor(item);
                     group.Folders.Add(file.Path);

@@ -23,7 +23,7 @@ namespace DiskSpaceViewer
         /// again.
         /// </summary>
         const string FileFormat = "2";
-        static readonly string Api = LicenseRules.ApiBase(sandbox: false);
+        static readonly string Api = LicenseRules.ApiBase(ProductInfo.PolarSandbox);
         /// <summary>
         /// A saved key last confirmed longer ago than this gets one background validate call at
         /// startup. The app starts either way.
@@ -35,14 +35,6 @@ namespace DiskSpaceViewer
         /// the other.
         /// </summary>
         static readonly byte[] Entropy = Encoding.UTF8.GetBytes("DiskSpaceViewer.License.v1");
-
-        // This build's Polar settings.
-        const string _LicenseOrg = "YOUR_POLAR_ORGANIZATION_ID";
-        const string _LicenseBenefitId = "YOUR_POLAR_BENEFIT_ID";
-        const string _LicensePortalUrl = "https://polar.sh/sample-vendor/portal";
-        const string _LicenseBuyUrl = "https://buy.polar.sh/YOUR_CHECKOUT_LINK";
-        const string _LicenseSupportEmail = "support@vendor.example";
-        const int _LicenseActivations = 3;
 
         /// <summary>
         /// Guards Key, ActivationId, Org, the customer fields and lastChecked. The UI thread, the
@@ -58,7 +50,7 @@ namespace DiskSpaceViewer
         // -1 when licensed (or no license is needed), otherwise the trial days left.
         public static int TrialDaysLeft = -1;
 
-        public static bool Required { get { return _LicenseOrg.Length > 0; } }
+        public static bool Required { get { return ProductInfo.OrganizationId.Length > 0; } }
 
         static string FilePath
         {
@@ -118,7 +110,7 @@ namespace DiskSpaceViewer
                 trialEnded ? "Your free trial has ended" : "Activate Disk Space Viewer",
                 (trialEnded ? "Thanks for trying Disk Space Viewer! To keep using it, buy a license, then activate it here.\n" : "")
                 + "Paste your license key. It's in your Polar customer portal"
-                + (_LicensePortalUrl.Length > 0 ? " (" + _LicensePortalUrl + ")" : "")
+                + (ProductInfo.PortalUrl.Length > 0 ? " (" + ProductInfo.PortalUrl + ")" : "")
                 + ": sign in with your purchase email. Each key works on " + ActivationsText() + ".\n"
                 + "Don't have one yet? Click Buy a license.",
                 "info", buttons, defaultButton: 2, cancelButton: 0, // Escape = no thanks
@@ -199,13 +191,13 @@ namespace DiskSpaceViewer
                 (string.IsNullOrEmpty(who) ? "" : "Licensed to " + who + "\n")
                 + "Key: " + MaskKey(key)
                 + "\n\nMoving to a new PC? Deactivate it here first so the key is free to use there.",
-                null, "success", new[] { "Deactivate this PC", "Close" }, defaultButton: 1, cancelButton: 0);
+                null, "success", new[] { "Deactivate this PC", "Close" }, defaultButton: 1, cancelButton: 1);
             if (choice != 0)
                 return;
 
             if (ThemedDialog.Ask(owner, "Deactivate", "Deactivate Disk Space Viewer on this PC?",
                 "Disk Space Viewer will close, and will ask for a key the next time it starts. You can use the same key again here or on another PC.",
-                null, "warning", new[] { "Deactivate", "Cancel" }, defaultButton: 1, cancelButton: 0) != 0)
+                null, "warning", new[] { "Deactivate", "Cancel" }, defaultButton: 1, cancelButton: 1) != 0)
                 return;
 
             // The owner stays disabled until the reply is handled, so a second deactivation can't
@@ -236,7 +228,7 @@ namespace DiskSpaceViewer
 
         static string ActivationsText()
         {
-            return LicenseRules.Pcs(_LicenseActivations);
+            return LicenseRules.Pcs(ProductInfo.Activations);
         }
 
         static string MaskKey(string k)
@@ -248,10 +240,10 @@ namespace DiskSpaceViewer
 
         static void OpenBuyPage(IWin32Window owner)
         {
-            if (_LicenseBuyUrl.Length > 0) { OpenUrl(_LicenseBuyUrl, owner); return; }
+            if (ProductInfo.BuyUrl.Length > 0) { OpenUrl(ProductInfo.BuyUrl, owner); return; }
             ThemedDialog.Info(owner, "Buy a license", "Buying isn't set up in this build",
-                _LicenseSupportEmail.Length > 0
-                    ? "This copy has no purchase link. Email " + _LicenseSupportEmail + " to get a license key."
+                ProductInfo.SupportEmail.Length > 0
+                    ? "This copy has no purchase link. Email " + ProductInfo.SupportEmail + " to get a license key."
                     : "This copy has no purchase link. Please contact the seller for a license key.", "info");
         }
 
@@ -268,14 +260,14 @@ namespace DiskSpaceViewer
         {
             // The machine name is sent as the activation's label.
             LicenseReply r = Post("activate", Body("key", key, "label", Environment.MachineName));
-            ActivateResult a = LicenseRules.Activate(r, _LicenseBenefitId, _LicenseActivations);
+            ActivateResult a = LicenseRules.Activate(r, ProductInfo.BenefitId, ProductInfo.Activations);
             // The server has already counted an activation for another product's key, so it is
             // released again before the error is shown. The reply to that release is ignored.
             if (a.WrongProduct) { Post("deactivate", Body("key", key, "activation_id", a.ActivationId)); return a.Error; }
             if (!a.Ok) return a.Error;
             // Fields and file change under one lock, so Recheck and Forget never see a half-set
             // license. Stamping lastChecked now skips the recheck on the next start.
-            lock (Sync) { Key = key; ActivationId = a.ActivationId; Org = _LicenseOrg; CustomerName = a.CustomerName; CustomerEmail = a.CustomerEmail; lastChecked = DateTime.UtcNow; Save(); }
+            lock (Sync) { Key = key; ActivationId = a.ActivationId; Org = ProductInfo.OrganizationId; CustomerName = a.CustomerName; CustomerEmail = a.CustomerEmail; lastChecked = DateTime.UtcNow; Save(); }
             return null;
         }
 
@@ -303,7 +295,7 @@ namespace DiskSpaceViewer
                 try
                 {
                     LicenseReply r = Post("validate", Body("key", key, "activation_id", activation));
-                    switch (LicenseRules.Recheck(r, _LicenseBenefitId))
+                    switch (LicenseRules.Recheck(r, ProductInfo.BenefitId))
                     {
                         case RecheckVerdict.Valid:
                             lock (Sync) { if (Key == key) { lastChecked = DateTime.UtcNow; Save(); } }
@@ -324,7 +316,7 @@ namespace DiskSpaceViewer
         {
             // Pairs are name, value in order. A trailing odd item is ignored, and a null value is
             // sent as "".
-            Dictionary<string, object> o = new Dictionary<string, object> { { "organization_id", _LicenseOrg } };
+            Dictionary<string, object> o = new Dictionary<string, object> { { "organization_id", ProductInfo.OrganizationId } };
             for (int i = 0; i + 1 < pairs.Length; i += 2) o[pairs[i]] = pairs[i + 1] ?? "";
             return new JavaScriptSerializer().Serialize(o);
         }
@@ -383,7 +375,7 @@ namespace DiskSpaceViewer
                 // Seven lines: format, key, activation id, org, name, email, ticks. An empty key
                 // counts as no license.
                 if (p.Length < 7 || p[0] != FileFormat || p[1].Length == 0) return false;
-                if (!LicenseRules.SavedKeyUsable(p[3], _LicenseOrg)) return false; // fails safe if this build has no org id
+                if (!LicenseRules.SavedKeyUsable(p[3], ProductInfo.OrganizationId)) return false; // fails safe if this build has no org id
                 lock (Sync)
                 {
                     Key = p[1]; ActivationId = p[2]; Org = p[3]; CustomerName = p[4]; CustomerEmail = p[5];

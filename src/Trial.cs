@@ -230,8 +230,8 @@ namespace DiskSpaceViewer
         // Under Expired the app opens the license prompt; Save is always written back, so the newest time seen only moves forward.
         public static TrialStatus Check()
         {
-            // 14 is the trial length in days. Both copies are read before either is rewritten.
-            TrialStatus s = TrialRules.Evaluate(Read(ReadFile()), Read(ReadRegistry()), DateTime.UtcNow, 14);
+            // Both copies are read before either is rewritten.
+            TrialStatus s = TrialRules.Evaluate(Read(ReadFile()), Read(ReadRegistry()), DateTime.UtcNow, ProductInfo.TrialDays);
             byte[] enc = Protect(TrialRules.Format(s.Save));
             // If protecting fails, nothing is written. The two writes fail independently, so one
             // copy can still be updated.
