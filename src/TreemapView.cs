@@ -113,7 +113,9 @@ namespace DiskSpaceViewer
 
             // Drawn by hand so tips can sit on a coloured band -
             // what a folder is, whether it's safe to free - and fit whatever they say.
-            tip = new ToolTip { OwnerDraw = true, InitialDelay = 250, ReshowDelay = 50, AutoPopDelay = 20000 };
+            // Shown whether the window is active or not: under Mono with no window manager it
+            // never is.
+            tip = new ToolTip { OwnerDraw = true, InitialDelay = 250, ReshowDelay = 50, AutoPopDelay = 20000, ShowAlways = true };
             // The size must be set here, before drawing, because the default size was measured on
             // the tip text alone, without the band.
             tip.Popup += (s, e) => { e.ToolTipSize = TipLayout(e.ToolTipSize, null); };
