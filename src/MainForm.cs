@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -20,10 +19,10 @@ namespace DiskSpaceViewer
         internal readonly CleanupPanel Cleanup = new CleanupPanel { Dock = DockStyle.Fill, Visible = false };
         readonly FlowLayoutPanel header;
         readonly ComboBox pathBox;
-        readonly GlowButton scanBtn, upBtn;
+        readonly GlowButton scanBtn, upBtn, viewBtn;
         readonly Label status;
+        readonly CleanupJobs jobs;
         volatile bool scanning, stop;
-        List<BigFile> bigFiles = new List<BigFile>();
 
         static int D(int px) { return Theme.D(px); }
 
@@ -55,23 +54,31 @@ namespace DiskSpaceViewer
                 trial.Click += delegate { if (License.ShowActivate(this, false)) trial.Visible = false; };
             }
 
-            // What to scan starts on the system drive, or the first fixed drive where there is no
-            // Windows folder; any path can be typed.
-            var roots = OldBins.FixedRoots();
-            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            // What to scan starts on the system drive; any path can be typed.
             pathBox = new ComboBox
             {
                 Width = D(260), FlatStyle = FlatStyle.Flat, BackColor = Theme.Panel2, ForeColor = Theme.Text,
                 Margin = new Padding(D(24), D(5), 0, 0),
             };
-            pathBox.Items.AddRange(roots.ToArray());
-            pathBox.Text = windows.Length > 0 ? Path.GetPathRoot(windows) : roots.FirstOrDefault() ?? "";
+            pathBox.Items.AddRange(OldBins.FixedRoots().ToArray());
+            pathBox.Text = SystemDrive();
             header.Controls.Add(pathBox);
             scanBtn = HeaderButton("▶ Scan", Theme.Accent1, Theme.Accent2);
             scanBtn.Click += delegate { if (scanning) stop = true; else StartScan(pathBox.Text.Trim()); };
             upBtn = HeaderButton("Up", Theme.Panel2, Theme.Select);
             upBtn.Enabled = false;
             upBtn.Click += delegate { if (Map.Folder != null && Map.Folder.Parent != null) ShowFolder(Map.Folder.Parent); };
+            // Switches the body between the map and the Clean up view; opening the view looks
+            // again, unless a look or an action is running.
+            viewBtn = HeaderButton("Clean up", Theme.Accent3, Theme.Accent2);
+            viewBtn.Click += delegate
+            {
+                Cleanup.Visible = !Cleanup.Visible;
+                Map.Visible = !Cleanup.Visible;
+                viewBtn.Text = Cleanup.Visible ? "Map" : "Clean up";
+                if (Cleanup.Visible && !Cleanup.Looking && !Cleanup.Busy) jobs.Look();
+            };
+            jobs = new CleanupJobs(this, Cleanup, delegate { if (!scanning) StartScan(Cleanup.Root.FullPath); });
 
             status = new Label
             {
@@ -118,6 +125,13 @@ namespace DiskSpaceViewer
             catch (InvalidOperationException) { }
         }
 
+        /// <summary>The drive of the Windows folder, or the first fixed drive where there is none.</summary>
+        internal static string SystemDrive()
+        {
+            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            return windows.Length > 0 ? Path.GetPathRoot(windows) : OldBins.FixedRoots().FirstOrDefault() ?? "";
+        }
+
         /// <summary>
         /// The fast route first; when it can't be used, and wasn't stopped, the file-by-file scan.
         /// 'why' says why fast mode wasn't used, or why there is no result.
@@ -159,12 +173,14 @@ namespace DiskSpaceViewer
                 Map.SetMessage(why == "cancelled" ? "Scan stopped" : "Can't scan " + root.FullPath + ":\n" + why);
                 return;
             }
-            bigFiles = result.Top;
+            jobs.BigFiles = result.Top;
             Cleanup.Root = root;
             ShowFolder(root);
             status.Text = root.FullPath + ":  " + Theme.Fmt(root.Size) + " in " + root.FileCount.ToString("N0") + " files"
                 + (result.CloudBytes > 0 ? ",  " + Theme.Fmt(result.CloudBytes) + " online-only (not on this PC)" : "")
                 + (why != null ? "   ·   fast mode not used: " + why : "");
+            // The look reads the last scan, so an open Clean up view looks again.
+            if (Cleanup.Visible && !Cleanup.Looking && !Cleanup.Busy) jobs.Look();
         }
 
         void ShowFolder(Node n)

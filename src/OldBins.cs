@@ -292,7 +292,7 @@ namespace DiskSpaceViewer {
             if (DomainUnreachable()) f.Doubts.Add("This PC belongs to a work network that can't be reached right now; can't tell its accounts apart.");
             return f;
         }
-        private static bool IsElevated() {
+        internal static bool IsElevated() {
             try { return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
             catch { return false; }
         }
