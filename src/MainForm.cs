@@ -67,7 +67,7 @@ namespace DiskSpaceViewer
             scanBtn.Click += delegate { if (scanning) stop = true; else StartScan(pathBox.Text.Trim()); };
             upBtn = HeaderButton("Up", Theme.Panel2, Theme.Select);
             upBtn.Enabled = false;
-            upBtn.Click += delegate { if (Map.Folder != null && Map.Folder.Parent != null) ShowFolder(Map.Folder.Parent); };
+            upBtn.Click += delegate { ShowFolder(Map.Folder.Parent); };   // on only while a folder with a parent is shown
             // Switches the body between the map and the Clean up view; opening the view looks
             // again, unless a look or an action is running.
             viewBtn = HeaderButton("Clean up", Theme.Accent3, Theme.Accent2);
