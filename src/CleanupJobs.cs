@@ -77,6 +77,12 @@ namespace DiskSpaceViewer
             }) { IsBackground = true }.Start();
         }
 
+        /// <summary>Looks again while the view is open, unless a look or an action is running.</summary>
+        public void LookIfOpen()
+        {
+            if (panel.Visible && !panel.Looking && !panel.Busy) Look();
+        }
+
         static OldBinsFound FindOldBins()
         {
             try

@@ -76,7 +76,7 @@ namespace DiskSpaceViewer
                 Cleanup.Visible = !Cleanup.Visible;
                 Map.Visible = !Cleanup.Visible;
                 viewBtn.Text = Cleanup.Visible ? "Map" : "Clean up";
-                if (Cleanup.Visible && !Cleanup.Looking && !Cleanup.Busy) jobs.Look();
+                jobs.LookIfOpen();
             };
             jobs = new CleanupJobs(this, Cleanup, delegate { if (!scanning) StartScan(Cleanup.Root.FullPath); });
 
@@ -180,7 +180,7 @@ namespace DiskSpaceViewer
                 + (result.CloudBytes > 0 ? ",  " + Theme.Fmt(result.CloudBytes) + " online-only (not on this PC)" : "")
                 + (why != null ? "   ·   fast mode not used: " + why : "");
             // The look reads the last scan, so an open Clean up view looks again.
-            if (Cleanup.Visible && !Cleanup.Looking && !Cleanup.Busy) jobs.Look();
+            jobs.LookIfOpen();
         }
 
         void ShowFolder(Node n)
