@@ -42,6 +42,9 @@ namespace DiskSpaceViewer
         public bool Looking { get { return busyBar.Running; } }
 
         readonly Label title, state, hint, total;
+        // The list's rows share these, so a rebuilt list makes no new fonts.
+        readonly Font rowFont = new Font("Segoe UI Semibold", (float)D(12), GraphicsUnit.Pixel);
+        readonly Font sectionFont = new Font("Segoe UI Semibold", (float)D(13), GraphicsUnit.Pixel);
         readonly FlowLayoutPanel rows;
         readonly GlowButton cleanBtn;
         List<CleanGroup> groups = new List<CleanGroup>();
@@ -188,6 +191,8 @@ namespace DiskSpaceViewer
         public void ShowLooking()
         {
             groups = new List<CleanGroup>();
+            // Clear only takes the rows out, so they are disposed to free their windows.
+            foreach (var c in rows.Controls.Cast<Control>().ToList()) c.Dispose();
             rows.Controls.Clear();
             ClearTree();
             hint.Text = "";
@@ -240,6 +245,7 @@ namespace DiskSpaceViewer
             busyBar.Run(false);
             // Safe rows first, largest first, then Windows' own tools.
             rows.SuspendLayout();
+            foreach (var c in rows.Controls.Cast<Control>().ToList()) c.Dispose();
             rows.Controls.Clear();
             ClearTree();
             // The old-bins group is neither a safe row nor a tool row. Only the first one found is
@@ -278,7 +284,7 @@ namespace DiskSpaceViewer
                     Height = D(34),
                     ForeColor = Theme.Text,
                     TextAlign = ContentAlignment.BottomLeft,
-                    Font = new Font("Segoe UI Semibold", (float)D(13), GraphicsUnit.Pixel),
+                    Font = sectionFont,
                     Text = "Freed by Windows' own tools",
                 });
                 foreach (var g in tools) rows.Controls.Add(ToolRow(g));
@@ -292,7 +298,7 @@ namespace DiskSpaceViewer
                     Height = D(34),
                     ForeColor = Theme.Text,
                     TextAlign = ContentAlignment.BottomLeft,
-                    Font = new Font("Segoe UI Semibold", (float)D(13), GraphicsUnit.Pixel),
+                    Font = sectionFont,
                     Text = "Left in Recycle Bins by other accounts",
                 });
                 rows.Controls.Add(OldBinsRow(oldBins));
@@ -334,7 +340,7 @@ namespace DiskSpaceViewer
                 Text = g.Item.Name + folderNote,
                 ForeColor = Theme.Text,
                 FlatStyle = FlatStyle.Flat,
-                Font = new Font("Segoe UI Semibold", (float)D(12), GraphicsUnit.Pixel),
+                Font = rowFont,
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
             };
             cb.CheckedChanged += delegate { g.Ticked = cb.Checked; UpdateTotal(); };
@@ -347,7 +353,7 @@ namespace DiskSpaceViewer
                 Location = new Point(row.Width - D(120), D(4)),
                 Size = new Size(D(110), D(24)),
                 Anchor = AnchorStyles.Top | AnchorStyles.Right,
-                Font = new Font("Segoe UI Semibold", (float)D(12), GraphicsUnit.Pixel),
+                Font = rowFont,
             };
 
             var what = new Label
@@ -377,7 +383,7 @@ namespace DiskSpaceViewer
                 ForeColor = Theme.Text,
                 Location = new Point(D(10), D(6)),
                 Size = new Size(row.Width - D(220), D(20)),
-                Font = new Font("Segoe UI Semibold", (float)D(12), GraphicsUnit.Pixel),
+                Font = rowFont,
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
             };
             var what = new Label
@@ -439,7 +445,7 @@ namespace DiskSpaceViewer
                     TextFormatFlags.WordBreak).Height + D(4),
             };
             var oldBinsTitle = label(g.Item.Name + "   " + Theme.Fmt(f.Total), Theme.Text);
-            oldBinsTitle.Font = new Font("Segoe UI Semibold", (float)D(12), GraphicsUnit.Pixel);
+            oldBinsTitle.Font = rowFont;
             row.Controls.Add(oldBinsTitle);
             row.Controls.Add(label(g.Item.What, Theme.Dim));
 

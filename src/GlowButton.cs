@@ -8,6 +8,8 @@ namespace DiskSpaceViewer
     // callers place it by its Width. Disabled, it is drawn dimmed.
     internal sealed class GlowButton : Button
     {
+        // Shared by every button, so buttons made and disposed with a list leave no fonts behind.
+        static readonly Font ButtonFont = new Font("Segoe UI Semibold", Theme.D(12), GraphicsUnit.Pixel);
         Color from, to;
 
         public GlowButton(string text, Color from, Color to)
@@ -18,7 +20,7 @@ namespace DiskSpaceViewer
             FlatStyle = FlatStyle.Flat;
             FlatAppearance.BorderSize = 0;
             ForeColor = Color.White;
-            Font = new Font("Segoe UI Semibold", Theme.D(12), GraphicsUnit.Pixel);
+            Font = ButtonFont;
             Cursor = Cursors.Hand;
             Size = new Size(TextRenderer.MeasureText(text, Font).Width + Theme.D(28), Theme.D(32));
         }

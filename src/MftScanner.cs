@@ -253,7 +253,7 @@ namespace DiskSpaceViewer
                             if(!nonres){ size[idxBase]+=U32(b,ao+0x10); break;} // resident
                             // Only the extent starting at VCN 0 is counted, so extents in
                             // extension records are not added twice.
-                            if(I64(b,ao+0x10)==0) size[idxBase]+=I64(b,ao+0x30); // allocated size of all extents
+                            if(I64(b,ao+0x10)==0) size[idxBase]+=I64(b,ao+0x28); // allocated size of all extents
                             break;
                         case 0xC0: // $REPARSE_POINT
                             if(!nonres){

@@ -445,7 +445,7 @@ namespace DiskSpaceViewer {
             } finally { Marshal.FreeHGlobal(buffer); }
         }
         /// <summary>
-        /// A read-only file refuses to be marked for deletion, so these bits are dropped first. The
+        /// A read-only file or folder refuses to be marked for deletion, so these bits are dropped first. The
         /// result is not checked because the delete that follows reports any failure.
         /// </summary>
         private static void ClearReadOnly(IntPtr h, uint attrs) {
@@ -481,6 +481,8 @@ namespace DiskSpaceViewer {
                 Frame f = stack.Peek();
                 if (f.Next >= f.Entries.Count) {
                     stack.Pop();
+                    uint fa, ft;
+                    if (AttrTag(f.H, out fa, out ft)) ClearReadOnly(f.H, fa);
                     int rc = MarkDelete(f.H);
                     CloseHandle(f.H);
                     // Only the top folder's failure sets FolderLeft; failures on lower folders are

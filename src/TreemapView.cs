@@ -278,6 +278,8 @@ namespace DiskSpaceViewer
                 // A parent is added before its children, so later entries in placed lie on top of
                 // earlier ones. DrawItem paints in this order and HitTest searches it backwards.
                 placed.Add(it);
+                // Top-level items are kept between layouts, so each layout sets HasKids afresh.
+                it.HasKids = false;
                 if (it.IsFile || it.IsLoose || it.Node == null) continue;
                 if (depth >= MaxDepth) continue;
                 var b = it.Rect;
