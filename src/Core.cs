@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.Versioning;
-using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
 
 namespace DiskSpaceViewer
 {
