@@ -49,7 +49,7 @@ namespace DiskSpaceViewer
         List<CleanGroup> groups = new List<CleanGroup>();
         bool busy;
         readonly BusyBar busyBar;
-        readonly System.Diagnostics.Stopwatch lookingFor = new System.Diagnostics.Stopwatch();
+        readonly Stopwatch lookingFor = new Stopwatch();
         string stage;
         /// <summary>The whole-drive tree, once loaded, so folders the scan didn't walk can be measured from it.</summary>
         public Node Root;
@@ -238,7 +238,7 @@ namespace DiskSpaceViewer
             state.Text = text;
         }
 
-        public void SetGroups(List<CleanGroup> found, System.Collections.Generic.ICollection<string> runningBrowsers)
+        public void SetGroups(List<CleanGroup> found, ICollection<string> runningBrowsers)
         {
             groups = found;
             busyBar.Run(false);
@@ -527,7 +527,7 @@ namespace DiskSpaceViewer
                     Text = AccountLine(acc),
                     ForeColor = Theme.Text,
                     AutoEllipsis = true,
-                    TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
+                    TextAlign = ContentAlignment.MiddleLeft,
                     UseMnemonic = false, // a path may hold '&'
                     Location = new Point(D(24), 0),
                     Size = new Size(w - D(24), D(24)),
@@ -907,8 +907,8 @@ namespace DiskSpaceViewer
         private static readonly string[] Browsers = { "Chrome", "Edge", "Brave", "Firefox" };
 
         /// Browser name to the process that means it's running.
-        public static readonly System.Collections.Generic.Dictionary<string, string> BrowserProcess
-            = new System.Collections.Generic.Dictionary<string, string>
+        public static readonly Dictionary<string, string> BrowserProcess
+            = new Dictionary<string, string>
         {
             { "Chrome", "chrome" },
             { "Edge", "msedge" },

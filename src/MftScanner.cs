@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
 
@@ -21,11 +22,11 @@ namespace DiskSpaceViewer
         private const long NameThreshold=256*1024; // keep names of files >= 256 KB (for Top N)
         private const int FirstUserRecord=24, RootRecord=5;
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll",CharSet=System.Runtime.InteropServices.CharSet.Unicode,SetLastError=true)]
+        [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)]
         private static extern SafeFileHandle CreateFile(string name,uint access,uint share,IntPtr sec,uint disp,uint flags,IntPtr tmpl);
-        [System.Runtime.InteropServices.DllImport("kernel32.dll",SetLastError=true)]
+        [DllImport("kernel32.dll",SetLastError=true)]
         private static extern bool ReadFile(SafeFileHandle h,byte[] buf,int toRead,out int read,IntPtr ov);
-        [System.Runtime.InteropServices.DllImport("kernel32.dll",SetLastError=true)]
+        [DllImport("kernel32.dll",SetLastError=true)]
         private static extern bool SetFilePointerEx(SafeFileHandle h,long dist,out long newPos,int method);
 
         // Rebuilds 'root' from the NTFS Master File Table. Returns null (with 'why') if the
@@ -53,7 +54,7 @@ namespace DiskSpaceViewer
         public class Result
         {
             public long CloudBytes; public long Files;
-            public List<global::DiskSpaceViewer.BigFile> Top=new List<global::DiskSpaceViewer.BigFile>();
+            public List<BigFile> Top=new List<BigFile>();
         }
 
         /// <summary>
@@ -269,7 +270,7 @@ namespace DiskSpaceViewer
                 if(nameAt>=0 && ((fl[idxBase]&Dir)!=0 || !isBase || (fl[idxBase]&HasList)!=0 || size[idxBase]>=NameThreshold))
                     names[idxBase]=Encoding.Unicode.GetString(b,nameAt,nameLen*2);
             }
-            private global::DiskSpaceViewer.MftScanner.Result Build(Node root,string full,string drv,int maxTop,out string why)
+            private Result Build(Node root,string full,string drv,int maxTop,out string why)
             {
                 why=null;
                 // -- Build the directory tree from parent links --
@@ -300,7 +301,7 @@ namespace DiskSpaceViewer
                 Attach(cur,root,first,nxt,nodeOf);
 
                 // -- Files: attach to their folder, tally bytes (and mtimes for Top N) --
-                var res=new global::DiskSpaceViewer.MftScanner.Result();
+                var res=new Result();
                 var keep=new List<int>();
                 long doneBytes=0;
                 for(int idx=FirstUserRecord;idx<n;idx++)
@@ -326,7 +327,7 @@ namespace DiskSpaceViewer
                     // FromFileTime throws for out-of-range values, and those become
                     // DateTime.MinValue.
                     DateTime m; try{ m=DateTime.FromFileTime(mtime[idx]);}catch{ m=DateTime.MinValue;}
-                    res.Top.Add(new global::DiskSpaceViewer.BigFile{Path=Path.Combine(nodeOf[parent[idx]].FullPath,names[idx]),Size=size[idx],Modified=m});
+                    res.Top.Add(new BigFile{Path=Path.Combine(nodeOf[parent[idx]].FullPath,names[idx]),Size=size[idx],Modified=m});
                 }
                 progress(res.Files,doneBytes,"Done");
                 return res;

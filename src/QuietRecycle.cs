@@ -38,7 +38,7 @@ namespace DiskSpaceViewer
         /// drive with its bin on counts as having one. A path that is neither a drive path nor a
         /// share gives false. If either question throws, the answer is true.
         /// </summary>
-        public static bool NoRecycleBin(string fullPath, Func<string, System.IO.DriveType> typeOfRoot, Func<string, bool> turnedOff)
+        public static bool NoRecycleBin(string fullPath, Func<string, DriveType> typeOfRoot, Func<string, bool> turnedOff)
         {
             if (string.IsNullOrEmpty(fullPath)) return false;
             if (fullPath.StartsWith(@"\\")) return true;                  // network share
@@ -46,7 +46,7 @@ namespace DiskSpaceViewer
             try
             {
                 var root = fullPath.Substring(0, 2) + @"\";
-                return typeOfRoot(root) != System.IO.DriveType.Fixed || turnedOff(root);
+                return typeOfRoot(root) != DriveType.Fixed || turnedOff(root);
             }
             catch (Exception)
             {
@@ -57,21 +57,21 @@ namespace DiskSpaceViewer
 
         public static bool NoRecycleBin(string fullPath)
             => NoRecycleBin(fullPath,
-                root => new System.IO.DriveInfo(root).DriveType,
-                root => QuietRecycle.BinTurnedOff(root));
+                root => new DriveInfo(root).DriveType,
+                root => BinTurnedOff(root));
 
         // The same question for many paths, asking about each drive only once. The
         // answers live only as long as the returned function, so a changed setting
         // is seen the next time one is made.
         public static Func<string, bool> NoRecycleBinForMany()
             => NoRecycleBinForMany(
-                root => new System.IO.DriveInfo(root).DriveType,
-                root => QuietRecycle.BinTurnedOff(root));
+                root => new DriveInfo(root).DriveType,
+                root => BinTurnedOff(root));
 
         /// <summary>
         /// Each question is cached separately for each drive root.
         /// </summary>
-        internal static Func<string, bool> NoRecycleBinForMany(Func<string, System.IO.DriveType> typeOfRoot, Func<string, bool> turnedOff)
+        internal static Func<string, bool> NoRecycleBinForMany(Func<string, DriveType> typeOfRoot, Func<string, bool> turnedOff)
         {
             var type = Once(typeOfRoot);
             var off = Once(turnedOff);
@@ -166,8 +166,8 @@ namespace DiskSpaceViewer
             var list = new List<FileSystemInfo>();
             // Junctions and symbolic links are left out entirely, so neither they nor what they
             // point to is listed. A missing or unreadable folder throws to the caller.
-            foreach (var entry in new System.IO.DirectoryInfo(folder).EnumerateFileSystemInfos())
-                if ((entry.Attributes & System.IO.FileAttributes.ReparsePoint) == 0)
+            foreach (var entry in new DirectoryInfo(folder).EnumerateFileSystemInfos())
+                if ((entry.Attributes & FileAttributes.ReparsePoint) == 0)
                     list.Add(entry);
             return list;
         }
