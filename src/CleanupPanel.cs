@@ -42,8 +42,8 @@ namespace DiskSpaceViewer
 
         readonly Label title, state, hint, total;
         // The list's rows share these, so a rebuilt list makes no new fonts.
-        readonly Font rowFont = new Font("Segoe UI Semibold", (float)D(12), GraphicsUnit.Pixel);
-        readonly Font sectionFont = new Font("Segoe UI Semibold", (float)D(13), GraphicsUnit.Pixel);
+        readonly Font rowFont = new Font("Segoe UI Semibold", D(12), GraphicsUnit.Pixel);
+        readonly Font sectionFont = new Font("Segoe UI Semibold", D(13), GraphicsUnit.Pixel);
         readonly FlowLayoutPanel rows;
         readonly GlowButton cleanBtn;
         List<CleanGroup> groups = new List<CleanGroup>();
@@ -72,7 +72,7 @@ namespace DiskSpaceViewer
                 Height = D(30),
                 ForeColor = Theme.Text,
                 Text = "Clean up",
-                Font = new Font("Segoe UI Semibold", (float)D(16), GraphicsUnit.Pixel),
+                Font = new Font("Segoe UI Semibold", D(16), GraphicsUnit.Pixel),
             };
             state = new Label { Dock = DockStyle.Top, Height = D(40), ForeColor = Theme.Dim, Text = "" };
 
@@ -99,7 +99,7 @@ namespace DiskSpaceViewer
                 AutoSize = true,
                 ForeColor = Theme.Text,
                 Location = new Point(0, D(36)),
-                Font = new Font("Segoe UI Semibold", (float)D(13), GraphicsUnit.Pixel),
+                Font = new Font("Segoe UI Semibold", D(13), GraphicsUnit.Pixel),
             };
             cleanBtn = new GlowButton("Move to Recycle Bin", Color.FromArgb(0, 200, 140), Color.FromArgb(0, 150, 255))
             {
@@ -129,7 +129,7 @@ namespace DiskSpaceViewer
                 Height = D(26),
                 ForeColor = Theme.Text,
                 Text = DeletedTitle,
-                Font = new Font("Segoe UI Semibold", (float)D(13), GraphicsUnit.Pixel),
+                Font = new Font("Segoe UI Semibold", D(13), GraphicsUnit.Pixel),
             };
             sideNote = new Label
             {

@@ -143,7 +143,7 @@ namespace DiskSpaceViewer
                 recSize=cpr>0 ? (int)(cpr*cluster) : (1<<(-cpr));  // 1024 usual
                 if(cluster<=0 || recSize<512 || recSize>65536) throw new IOException("unexpected NTFS layout");
                 // -- Record 0 ($MFT) gives us the extents of the file itself --
-                byte[] r=new byte[(int)Math.Max((long)recSize,cluster)];
+                byte[] r=new byte[(int)Math.Max(recSize,cluster)];
                 ReadAt(mftStart,r,r.Length);
                 if(!Fixup(r,0)) throw new IOException("MFT record 0 unreadable");
                 List<long[]> runs=null; long mftBytes=0;
@@ -169,7 +169,7 @@ namespace DiskSpaceViewer
 
                 parent=new int[n]; size=new long[n]; mtime=new long[n]; fl=new byte[n]; names=new string[n];
                 // Bulk read buffer (whole clusters, several MB).
-                int readChunk=(int)Math.Max((long)cluster,8L*1024*1024/cluster*cluster); rd=new byte[readChunk];
+                int readChunk=(int)Math.Max(cluster,8L*1024*1024/cluster*cluster); rd=new byte[readChunk];
                 // Buffer that always holds whole records: leftover + freshly read data.
                 byte[] buf=new byte[readChunk+recSize]; int bufLen=0, idx=0;
                 long done=0;
@@ -181,7 +181,7 @@ namespace DiskSpaceViewer
                     // n records are parsed.
                     while(toRead>0 && idx<n){
                         if(cancelled()){ why="cancelled"; return null;}
-                        int got=(int)Math.Min((long)readChunk,toRead);
+                        int got=(int)Math.Min(readChunk,toRead);
                         ReadAt(pos,rd,got);
                         Buffer.BlockCopy(rd,0,buf,bufLen,got);
                         pos+=got; toRead-=got; done+=got; bufLen+=got;
