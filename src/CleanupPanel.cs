@@ -772,7 +772,7 @@ namespace DiskSpaceViewer
             long hiddenBytes;
             // At most 500 entries are added per level; the rest come back as a count and a byte
             // total.
-            foreach (var e in CleanupTree.Shown(entries, 500, out hidden, out hiddenBytes))
+            foreach (var e in CleanupTree.Shown(entries, CleanupTree.MaxPerLevel, out hidden, out hiddenBytes))
             {
                 if (e.FromDisk && e.Path != null && IsLink(e.Path)) CleanupTree.MarkLink(e);
                 var n = new TreeNode(NodeText(e)) { Tag = e };
@@ -833,7 +833,7 @@ namespace DiskSpaceViewer
                     {
                         // Listing stops at 20000 entries so a huge folder can't hold the thread
                         // and memory for long; a line says more exist.
-                        if (items.Count >= 20000) { tooMany = true; break; }
+                        if (items.Count >= CleanupTree.MaxListed) { tooMany = true; break; }
                         var f = c as FileInfo;
                         bool isLink = (c.Attributes & FileAttributes.ReparsePoint) != 0;
                         // A file gives its length and a link gives -1 without being followed. A
@@ -861,7 +861,7 @@ namespace DiskSpaceViewer
                     else
                     {
                         AddNodes(n.Nodes, kids);
-                        if (tooMany) n.Nodes.Add(new TreeNode("… " + 20000.ToString("N0") + "+ items (too many to list)")
+                        if (tooMany) n.Nodes.Add(new TreeNode("… " + CleanupTree.MaxListed.ToString("N0") + "+ items (too many to list)")
                         {
                             ForeColor = Theme.Dim, Tag = "",
                         });
