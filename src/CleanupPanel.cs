@@ -509,11 +509,10 @@ namespace DiskSpaceViewer
             // One line per account, with its own tick box.
             foreach (var a in f.Accounts)
             {
-                var acc = a;
                 var line = new Panel { Width = w, Height = D(24), Margin = new Padding(0) };
                 var cb = new CheckBox
                 {
-                    Checked = acc.Ticked,
+                    Checked = a.Ticked,
                     AutoSize = false,
                     Location = new Point(D(3), 0),
                     Size = new Size(D(20), D(24)),
@@ -524,18 +523,18 @@ namespace DiskSpaceViewer
                 };
                 var who = new Label
                 {
-                    Text = AccountLine(acc),
+                    Text = AccountLine(a),
                     ForeColor = Theme.Text,
                     AutoEllipsis = true,
                     TextAlign = ContentAlignment.MiddleLeft,
                     UseMnemonic = false, // a path may hold '&'
                     Location = new Point(D(24), 0),
                     Size = new Size(w - D(24), D(24)),
-                    Tag = acc,
+                    Tag = a,
                 };
                 cb.CheckedChanged += delegate
                 {
-                    acc.Ticked = cb.Checked;
+                    a.Ticked = cb.Checked;
                     // Ticking one account re-checks whether all are ticked, so Tick all follows
                     // the boxes. The flag stops that change from pushing its state back down onto
                     // every box.

@@ -375,8 +375,7 @@ namespace DiskSpaceViewer {
             var answers = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
             var threads = new List<Thread>();
             foreach (var sid in sids.Distinct(StringComparer.OrdinalIgnoreCase)) {
-                var mine = sid;
-                var t = new Thread(() => { var err = LookupError(mine); lock (answers) answers[mine] = LookupMeansHere(err, false); });
+                var t = new Thread(() => { var err = LookupError(sid); lock (answers) answers[sid] = LookupMeansHere(err, false); });
                 t.IsBackground = true; t.Start(); threads.Add(t);
             }
             var deadline = DateTime.UtcNow.AddMilliseconds(budgetMs);
