@@ -118,7 +118,7 @@ namespace DiskSpaceViewer
             tip = new ToolTip { OwnerDraw = true, InitialDelay = 250, ReshowDelay = 50, AutoPopDelay = 20000, ShowAlways = true };
             // The size must be set here, before drawing, because the default size was measured on
             // the tip text alone, without the band.
-            tip.Popup += (s, e) => { e.ToolTipSize = TipLayout(e.ToolTipSize, null); };
+            tip.Popup += (s, e) => { e.ToolTipSize = TipLayout(); };
             tip.Draw += (s, e) =>
             {
                 var g = e.Graphics;
@@ -152,7 +152,7 @@ namespace DiskSpaceViewer
         }
 
         // tooltip width/height - grows to fit the band of meaning text so nothing is clipped
-        Size TipLayout(Size def, Graphics g0)
+        Size TipLayout()
         {
             string text = tip.GetToolTip(this);
             int pad = Theme.D(8);
@@ -476,7 +476,7 @@ namespace DiskSpaceViewer
                             (Hover.HasKids || Math.Min(r.Width, r.Height) - 4f >= Theme.D(10));
                 // The edge test above mirrors DrawItem's badge test. If the two drift apart, a
                 // hovered tile could show two padlocks or none.
-                if (locked && Hover.LockAll && !edge)
+                if (locked && !edge)
                 {
                     float need = Theme.D(20);
                     RectangleF br;
