@@ -4,8 +4,7 @@ namespace DiskSpaceViewer
     using System.Drawing;
     using System.Windows.Forms;
 
-    // The moving segment shown while To clean works out whether it's at its
-    // answer yet.
+    // The moving segment shown while the Clean up view is looking.
     sealed class BusyBar : Control
     {
         public event Action Ticked;   // raised on each step

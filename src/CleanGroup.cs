@@ -2,8 +2,8 @@ namespace DiskSpaceViewer
 {
     using System.Collections.Generic;
 
-    // One catalogued item that To clean offers to free, with the folders it was
-    // found in and what they hold. Nothing in here touches a drive.
+    // One catalogued item that the Clean up view offers to free, with the folders it
+    // was found in and what they hold. Nothing in here touches a drive.
     internal sealed class CleanGroup
     {
         public KnownItem Item;

@@ -538,7 +538,7 @@ namespace DiskSpaceViewer
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
-            Clicked = HitTest(e.Location);   // remembered so the scan button knows what you clicked
+            Clicked = HitTest(e.Location);   // the tile under the last press
         }
 
         protected override void OnMouseClick(MouseEventArgs e)
