@@ -45,13 +45,12 @@ namespace DiskSpaceViewer
 
             // Somewhere an app might keep its data. Looked up when nothing more
             // specific claims the folder.
-            KnownItem generic;
             // The ** pattern needs at least one folder below the base, so AppData\Local itself
             // never matches but anything under it does. These items have no literal segments, so
             // they sort below every other item.
             foreach (var b in new[] { KnownBase.LocalAppData, KnownBase.RoamingAppData, KnownBase.LocalLowAppData, KnownBase.ProgramData })
             {
-                generic = E(b, "**", KnownLevel.Careful, "App data", AppDataWhat,
+                var generic = E(b, "**", KnownLevel.Careful, "App data", AppDataWhat,
                     "If you uninstalled the app it belongs to, it's usually fine to delete.");
                 generic.Generic = true;
                 list.Add(generic);
