@@ -38,7 +38,7 @@ namespace DiskSpaceViewer
             try{ full=Path.GetFullPath(root.FullPath); drv=Path.GetPathRoot(full);}
             catch{ why="unusual path"; return null;}
             if(drv==null || drv.Length<2 || drv[1]!=':'){ why="not a local drive"; return null;}
-            DriveInfo di; try{ di=new DriveInfo(drv); if(di.DriveFormat!="NTFS"){ why="the drive is "+di.DriveFormat+", not NTFS"; return null;}}
+            try{ var di=new DriveInfo(drv); if(di.DriveFormat!="NTFS"){ why="the drive is "+di.DriveFormat+", not NTFS"; return null;}}
             catch{ why="drive unavailable"; return null;}
 
             // Opens the raw volume with GENERIC_READ, shared read/write and OPEN_EXISTING. Any
